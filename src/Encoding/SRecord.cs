@@ -203,7 +203,7 @@ namespace Encoding
 
             private IEnumerable<byte> GetAddressBytes(byte addressSize)
             {
-                return DataConverter.GetBytes(this.Address, Constants.Endian.MSBFirst).Take(addressSize).Reverse();
+                return DataConverter.GetBytes(this.Address, Utilities.Constants.Endian.Little).Take(addressSize).Reverse();
             }
 
             public static Record ParseRecord(string input)

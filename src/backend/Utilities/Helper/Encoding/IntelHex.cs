@@ -102,7 +102,7 @@ namespace Encoding
 
                 var lineBytes = Hex.ToBytes(line.Substring(1), 0).ToList();
 
-                var address = BitConverter.ToUInt16(lineBytes.GetRange(1, 2).Reverse().ToArray(), 0);
+                var address = BitConverter.ToUInt16(lineBytes.GetRange(1, 2).AsEnumerable().Reverse().ToArray(), 0);
                 var type = (Types) lineBytes[3];
                 var checksum = lineBytes[lineBytes.Count() - 1];
 

@@ -1,0 +1,8 @@
+namespace Utilities.Constants
+{
+    public enum Endian
+    {
+        Little,
+        Big
+    }
+}
