@@ -6,16 +6,19 @@ namespace Encoding.Tests
     public class IntelHexTests
     {
         [Fact]
-        public void Data_PlacesRecordsAfterExtendedLinearAddressAndFillsTheRestWithFF()
+        public void Data_PlacesRecordsAfterExtendedLinearAndSegmentAddressesAndFillsTheRestWithFF()
         {
             var hex = IntelHex.Parse(TestFiles.Write(
                 ":020008001122C3",
                 ":020000040001F9",
                 ":04001000DEADBEEFB4",
+                ":020000021234B6",
+                ":04000000CAFEBABEBC",
                 ":00000001FF"));
 
             Assert.Equal(new byte[] { 0xFF, 0xFF, 0x11, 0x22, 0xFF, 0xFF }, hex.Data(0x6, 6));
             Assert.Equal(new byte[] { 0xFF, 0xFF, 0xDE, 0xAD, 0xBE, 0xEF, 0xFF, 0xFF }, hex.Data(0x1000E, 8));
+            Assert.Equal(new byte[] { 0xCA, 0xFE, 0xBA, 0xBE }, hex.Data(0x12340, 4));
         }
 
         [Fact]

@@ -36,6 +36,10 @@ namespace Encoding
                     {
                         extendedAddress = BitConverter.ToUInt32(new byte[] {0, 0, record.Data[1], record.Data[0]}, 0);
                     }
+                    else if (record.Type == Record.Types.ExtendedSegmentAddress)
+                    {
+                        extendedAddress = (uint)BitConverter.ToUInt16(new byte[] {record.Data[1], record.Data[0]}, 0) << 4;
+                    }
 
                     intelHex._records.Add(record);
                 }
