@@ -8,6 +8,12 @@ namespace ImageInfo
     {
         public static int Main(string[] args)
         {
+            if (args.Length == 0)
+            {
+                Console.Error.WriteLine("Usage: ImageInfo FILE");
+                return 1;
+            }
+
             try
             {
                 var image = new ApplianceImage(args[0]);
