@@ -24,7 +24,7 @@ namespace Encoding
                         continue;
                     }
 
-                    line = (line).Trim();
+                    line = line.Trim();
                     if (line.Equals(""))
                     {
                         continue;
@@ -60,18 +60,18 @@ namespace Encoding
             foreach (var record in recordData)
             {
                 var recordDataCount = record.Data.Count();
-                var spotToInsertAtInsertionBlock = Math.Max(address, record.ExtendedAddress);
-                var spotToStopInsertionBlock = Math.Min(address + size, record.ExtendedAddress + recordDataCount);
+                var overlapStart = Math.Max(address, record.ExtendedAddress);
+                var overlapEnd = Math.Min(address + size, record.ExtendedAddress + recordDataCount);
 
-                if (spotToInsertAtInsertionBlock >= spotToStopInsertionBlock)
+                if (overlapStart >= overlapEnd)
                 {
                     continue;
                 }
 
-                for (var i = 0; i < (spotToStopInsertionBlock - spotToInsertAtInsertionBlock); ++i)
+                for (var i = 0; i < (overlapEnd - overlapStart); ++i)
                 {
-                    data[(int)(i + (spotToInsertAtInsertionBlock - address))] =
-                        record.Data[(int)(i + (spotToInsertAtInsertionBlock - record.ExtendedAddress))];
+                    data[(int)(i + (overlapStart - address))] =
+                        record.Data[(int)(i + (overlapStart - record.ExtendedAddress))];
                 }
             }
 
