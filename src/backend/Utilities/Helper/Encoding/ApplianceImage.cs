@@ -416,23 +416,23 @@ namespace Encoding
                         continue;
                     }
 
-                    var currentAddress = dataRecords.First();
+                    var currentRecord = dataRecords.First();
                     var groupSize = 1;
                     for (var i = 1; i < dataRecords.Count; ++i)
                     {
-                        if (currentAddress.Address + currentAddress.Data.Count != dataRecords[i].Address)
+                        if (currentRecord.Address + currentRecord.Data.Count != dataRecords[i].Address)
                         {
                             break;
                         }
-                        currentAddress = dataRecords[i];
+                        currentRecord = dataRecords[i];
                         ++groupSize;
                     }
 
                     var toAdd = dataRecords.GetRange(0, groupSize);
                     var section = new Section(toAdd.First().Address, new List<byte>());
-                    foreach (var toRemove in toAdd)
+                    foreach (var record in toAdd)
                     {
-                        section.Data.AddRange(toRemove.Data);
+                        section.Data.AddRange(record.Data);
                     }
 
                     sections.Add(section);
