@@ -207,8 +207,7 @@ namespace Encoding
                 _image = image;
                 LocalParametricData = new LocalData(_image);
                 Pages = new List<Page>();
-                var count = Section.Data[31];
-                for (var i = 0; i < count; ++i)
+                for (var i = 0; i < NumberOfPages; ++i)
                 {
                     Pages.Add(new Page(_image, i));
                 }
@@ -486,7 +485,7 @@ namespace Encoding
 
             for (byte i = 0; i < 6; ++i)
             {
-                data.Add((byte)0);
+                data.Add(0);
             }
 
             data.AddRange(DataConverter.GetBytes(headerSize, endianess));
